@@ -6,7 +6,7 @@ namespace DataProcessor
 	using System.Linq;
 	using System.Threading.Tasks;
 
-	using DataProcessor.AmplitudeCalculators;
+	using global::DataProcessor.AmplitudeCalculators;
 
 	using DspDataModel;
 	using DspDataModel.AmplitudeCalulators;

@@ -4,7 +4,7 @@ namespace DataProcessor
     using System.Collections.Generic;
     using System.Linq;
     using Correlator;
-    using DLL_ModulationType;
+    using SignalModulation = DllDefineModulation.DefineModulationType.ModulationType;
     using DspDataModel;
     using DspDataModel.Correlator;
     using DspDataModel.Data;

@@ -346,7 +346,7 @@ namespace DataProcessor
 				}
 
 				File.WriteAllText(
-					$"{Directory.GetCurrentDirectory()}\\TestCalibration\\beforeAveragePart{i}.txt",
+					$"{Directory.GetCurrentDirectory()}/TestCalibration/beforeAveragePart{i}.txt",
 					$"Amplitudes : {FormatValues(amps)}, Phases : \r\n{debugPartString} ");
 				debugString += $"Amplitudes : {FormatValues(amps)}, Phases : \r\n{debugPartString} \r\n";
 				// Uses a 10 degree sector here, narrower than the default 30 used for noise
@@ -354,25 +354,25 @@ namespace DataProcessor
 				result[i] = AverageCalibrationData(data, i, phaseDeviations, 10);
 			}
 
-			File.WriteAllText($"{Directory.GetCurrentDirectory()}\\TestCalibration\\beforeAverageFull.txt", debugString);
+			File.WriteAllText($"{Directory.GetCurrentDirectory()}/TestCalibration/beforeAverageFull.txt", debugString);
 			var calibrationResult = new BandCalibrationResult(result, amplitudes, phaseDeviations);
 			var testCalibrationResult = new BandCalibrationResult(
 				result.ToArray(),
 				amplitudes.ToArray(),
 				phaseDeviations.ToArray());
 			File.WriteAllText(
-				$"{Directory.GetCurrentDirectory()}\\TestCalibration\\afterAverage.txt",
+				$"{Directory.GetCurrentDirectory()}/TestCalibration/afterAverage.txt",
 				FormatCalibration(calibrationResult));
 			// Post-processing runs on a copy only to write postProcessed.txt. The unprocessed
 			// calibrationResult is what gets returned.
 			var postProcessed = this.PostProcessCalibration(testCalibrationResult);
 			File.WriteAllText(
-				$"{Directory.GetCurrentDirectory()}\\TestCalibration\\postProcessed.txt",
+				$"{Directory.GetCurrentDirectory()}/TestCalibration/postProcessed.txt",
 				FormatCalibration(postProcessed));
 
 			{
 				File.WriteAllText(
-					$"{Directory.GetCurrentDirectory()}\\TestCalibration\\afterAverageTestNoFuckUps.txt",
+					$"{Directory.GetCurrentDirectory()}/TestCalibration/afterAverageTestNoFuckUps.txt",
 					FormatCalibration(calibrationResult));
 			}
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using DataProcessor;
 using DataProcessor.AmplitudeCalculators;
@@ -155,6 +156,8 @@ namespace DataProcessorTests
                     Assert.True(PhaseMath.Angle(expected[pair], result.Phases[step][pair]) < 3, $"step {step} pair {pair}: {result.Phases[step][pair]} vs {expected[pair]}");
                 Assert.All(result.Amplitudes[step], amplitude => Assert.Equal(-30, amplitude, 0));
             }
+
+            Assert.True(File.Exists(Path.Combine("TestCalibration", "afterAverage.txt")));
         }
 
         /// <summary>

@@ -143,12 +143,11 @@ namespace NetLib
             if (!IsWorking)
                 return;
 
-            // The stream is stopped first; the manual reason keeps its StopEvent from re-entering
-            // with a reconnect request, as IsWorking is still true here.
+            // Cleared first, so the StopEvent that Stream.Stop raises re-enters here and returns at
+            // once instead of stopping and reporting a second time.
+            IsWorking = false;
             Stream.Stop();
             _tcp.Close();
-
-            IsWorking = false;
 
             // Reconnect is queued before DisconnectEvent fires, so handlers may already see
             // IsReconnectRunning set.

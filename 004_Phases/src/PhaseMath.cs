@@ -516,8 +516,8 @@ namespace Phases
                 return;
             }
 
-            var amplitudeSum = AmplitudeSum(amplitudes);
             var phaseChart = PhaseChart(phases, amplitudes, threshold);
+            var amplitudeSum = AmplitudeSum(new ArraySegment<float>(phaseChart, 0, 360));
             var bestSectorStart = 0;
             var maxSectorCharge = float.MinValue;
 
@@ -570,8 +570,8 @@ namespace Phases
                 return;
             }
 
-            var amplitudeSum = AmplitudeSum(amplitudes);
             var phaseChart = PhaseChart(phases, amplitudes, threshold);
+            var amplitudeSum = AmplitudeSum(new ArraySegment<float>(phaseChart, 0, 360));
             var bestSectorStart = 0;
             var maxSectorCharge = float.MinValue;
 

@@ -1,0 +1,96 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using TimeQueue;
+using Xunit;
+
+namespace Tests.TimeQueues
+{
+    public class TimeQueueTests
+    {
+        private static readonly TimeSpan Life = TimeSpan.FromMilliseconds(250);
+        private static readonly TimeSpan Never = TimeSpan.MaxValue;
+
+        private static ITimeQueue<int> Make(bool concurrent, TimeSpan life, int max) =>
+            concurrent ? new ConcurrentTimeQueue<int>(life, max) : new TimeQueue<int>(life, max);
+
+        private static ITimeQueue<int> Copy(bool concurrent, ITimeQueue<int> q) =>
+            concurrent ? new ConcurrentTimeQueue<int>(q) : new TimeQueue<int>(q);
+
+        [Fact]
+        public void Recent_items_are_kept_by_age_and_count()
+        {
+            var queue = new TimeQueue<int>(Life, 3);
+            queue.Add(1);
+            Thread.Sleep(2 * Life);
+            for (var i = 2; i <= 5; i++)
+                queue.Add(i, update: true);
+
+            Assert.Equal(new[] { 3, 4, 5 }, queue);
+        }
+
+        [Fact]
+        public void Concurrent_adds_from_several_threads_then_update_keeps_the_limit()
+        {
+            var queue = new ConcurrentTimeQueue<int>(Never, 100);
+            Parallel.For(0, 8, t => { for (var i = 0; i < 500; i++) queue.Add(t * 1000 + i); });
+            Assert.Equal(4000, queue.Count);
+
+            queue.Update();
+
+            Assert.Equal(100, queue.Count);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Age_pass_drops_expired_items_from_the_front(bool concurrent)
+        {
+            var queue = Make(concurrent, Life, int.MaxValue);
+            queue.Add(1);
+            queue.Add(2);
+            Thread.Sleep(2 * Life);
+            queue.Add(3);
+
+            queue.Update();
+
+            Assert.Equal(new[] { 3 }, queue);
+        }
+
+        [Theory]
+        [InlineData(false, 3, new[] { 3, 4, 5 })]
+        [InlineData(false, 5, new[] { 1, 2, 3, 4, 5 })]
+        [InlineData(false, 0, new int[0])]
+        [InlineData(true, 3, new[] { 3, 4, 5 })]
+        [InlineData(true, 5, new[] { 1, 2, 3, 4, 5 })]
+        [InlineData(true, 0, new int[0])]
+        public void Count_pass_drops_the_oldest_above_the_limit(bool concurrent, int max, int[] expected)
+        {
+            var queue = Make(concurrent, Never, max);
+            for (var i = 1; i <= 5; i++)
+                queue.Add(i);
+
+            queue.Update();
+
+            Assert.Equal(expected, queue);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Copy_keeps_the_items_ages(bool concurrent)
+        {
+            var source = Make(concurrent, Life, int.MaxValue);
+            source.Add(1);
+            Thread.Sleep(2 * Life);
+            source.Add(2);
+
+            var copy = Copy(concurrent, source);
+            copy.Update();
+
+            Assert.Equal(new[] { 2 }, copy);
+            Assert.Equal(new[] { 1, 2 }, source);
+        }
+    }
+}

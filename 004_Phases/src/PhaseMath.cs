@@ -1351,9 +1351,10 @@ namespace Phases
         private static float[] PhaseChart<T>(IReadOnlyList<T> phases)
             where T : struct, IPhaseFactor
         {
-            // The Rent call can return a longer array holding stale data, but only the first 360
-            // bins are read. The array is returned cleared, so later rents start from zeros.
+            // The Rent call can return a longer array, and a newly made one is not zeroed, so the
+            // 360 bins read are cleared first.
             var chart = FloatArrayPool.Rent(360);
+            Array.Clear(chart, 0, 360);
             AddPhasesToChart(phases, chart);
 
             return chart;
@@ -1362,6 +1363,7 @@ namespace Phases
         private static float[] PhaseChart(IReadOnlyList<float> phases, IReadOnlyList<float> amplitudes, float threshold)
         {
             var chart = FloatArrayPool.Rent(360);
+            Array.Clear(chart, 0, 360);
             AddPhasesToChart(phases, amplitudes, threshold, chart);
 
             return chart;
@@ -1401,6 +1403,7 @@ namespace Phases
             where T : struct, IPhaseFactor
         {
             var chart = FloatArrayPool.Rent(360);
+            Array.Clear(chart, 0, 360);
             AddPhasesToChart(phases, chart);
 
             return chart;
@@ -1409,6 +1412,7 @@ namespace Phases
         private static float[] PhaseChart(float[] phases, float[] amplitudes, float threshold)
         {
             var chart = FloatArrayPool.Rent(360);
+            Array.Clear(chart, 0, 360);
             AddPhasesToChart(phases, amplitudes, threshold, chart);
 
             return chart;

@@ -8,16 +8,36 @@ namespace SignalGeneratorDrivers
     /// Drives the generator over a serial port. Limits are fixed constants instead of being
     /// queried.
     /// </summary>
-    public class Sg6000Driver : ISignalGeneratorDriver
+    public class Sg6000Driver : ISignalGeneratorDriver, IDisposable
     {
+        /// <summary>
+        /// Internal cache for the frequency value.
+        /// </summary>
         private float? _frequency;
+
+        /// <summary>
+        /// Internal cache for the level value.
+        /// </summary>
         private float? _level;
+
+        /// <summary>
+        /// Gets a value indicating whether the device is initialized.
+        /// </summary>
         public bool IsInitialized => _serialPort?.IsOpen ?? false;
 
+        /// <summary>
+        /// Gets the current frequency in KHz.
+        /// </summary>
         public float Frequency => _frequency ?? 0f;
 
+        /// <summary>
+        /// Gets the current power level in dBm.
+        /// </summary>
         public float Level => _level ?? 0f;
 
+        /// <summary>
+        /// Gets or sets a value indicating whether the device is emiting.
+        /// </summary>
         public bool EmitionEnabled
         {
             get => _emitionEnabled ?? false;
@@ -25,19 +45,43 @@ namespace SignalGeneratorDrivers
         }
 
         /// <summary>
+        /// Gets the minimum frequency in KHz.
         /// The limits are in kHz: 25,000 to 6,000,000. Level runs from -31 to 0.
         /// </summary>
         public float MinFrequency => 25 * 1000;
         
+        /// <summary>
+        /// Gets the maximum frequency in KHz.
+        /// </summary>
         public float MaxFrequency => 6 * 1000 * 1000;
         
+        /// <summary>
+        /// Gets the minimum power level in dBm.
+        /// </summary>
         public float MinLevel => -31;
         
+        /// <summary>
+        /// Gets the maximum power level in dBm.
+        /// </summary>
         public float MaxLevel => 0;
 
+        /// <summary>
+        /// Internal serial port.
+        /// </summary>
         private SerialPort _serialPort;
+
+        /// <summary>
+        /// Internal cache for the emition enabled state.
+        /// </summary>
         private bool? _emitionEnabled;
 
+        public Sg6000Driver()
+        {
+        }
+
+        /// <summary>
+        /// Initializes the device connection.
+        /// </summary>
         public bool Initialize(string comPortName)
         {
             try
@@ -50,6 +94,7 @@ namespace SignalGeneratorDrivers
                 };
 
                 _serialPort.Open();
+                // Connectivity test.
                 _serialPort.WriteLine("*PING?");
                 // ReadLine strips only the SerialPort NewLine, "\n" by default, so a reply ending
                 // "\r\n" keeps its "\r".
@@ -60,7 +105,9 @@ namespace SignalGeneratorDrivers
                     return false;
                 }
 
+                // Turn off buzzer.
                 _serialPort.WriteLine("*BUZZER OFF");
+                // Reset device.
                 Reset();
 
                 return true;
@@ -72,32 +119,45 @@ namespace SignalGeneratorDrivers
             }
         }
 
+        /// <summary>
+        /// Initializes the device connection.
+        /// </summary>
         public async Task<bool> InitializeAsync(string comPortName)
         {
             // Runs the blocking Initialize on the thread pool.
             return await Task.Run(() => Initialize(comPortName));
         }
 
+        /// <summary>
+        /// Resets the device.
+        /// </summary>
         public void Reset()
         {
             EmitionEnabled = false;
             this.SetFrequency(MinFrequency);
+            // MinLevel of -31 becomes attenuator 31 through SetLevel.
             this.SetLevel(MinLevel);
         }
 
 
+        /// <summary>
+        /// Sets the device frequency in KHz.
+        /// </summary>
         public bool SetFrequency(float frequencyKhz, bool forceUpdate)
         {
             try
             {
+                // Rejects non-necessary commands.
                 if (!forceUpdate && Math.Abs(frequencyKhz - Frequency) < 1)
                 {
                     return true;
                 }
                 
+                // Executes the command.
                 // If Initialize never ran, _serialPort is null. The resulting exception is caught
                 // and reported as false.
                 _serialPort.WriteLine($"FREQ:CW {(int)frequencyKhz}KHZ");
+                // Updates the cached frequency value.
                 _frequency = frequencyKhz;
                 return true;
             }
@@ -107,19 +167,28 @@ namespace SignalGeneratorDrivers
             }
         }
 
+        /// <summary>
+        /// Sets the device power level in dBm.
+        /// </summary>
         public bool SetLevel(float level, bool forceUpdate)
         {
             try
             {
+                // Rejects non-necessary commands.
                 if (!forceUpdate && Math.Abs(Level - level) < 0.01)
                 {
                     return true;
                 }
 
+                // ATT cannot be negative.
+                // device level = 0;   attenuator = 0  =  0 dB
+                // device level = -31; attenuator = 31 = -31 dB
                 // Level is sent as a whole attenuation value. The cast truncates, so -10.7 sends
                 // "ATT 10" while -10.7 is cached.
                 var attenuation = (int)(-level);
+                // Executes the command.
                 _serialPort.WriteLine($"ATT {attenuation}");
+                // Updates the cached level value.
                 _level = level;
                 return true;
             }
@@ -129,8 +198,12 @@ namespace SignalGeneratorDrivers
             }
         }
 
+        /// <summary>
+        /// Closes the serial port.
+        /// </summary>
         public void Close()
         {
+            // The port may never have been created if Initialize was not called.
             if (_serialPort?.IsOpen ?? false)
             {
                 _serialPort.Close();
@@ -138,19 +211,24 @@ namespace SignalGeneratorDrivers
         }
 
         /// <summary>
+        /// Sets a value indicating whether the device is emiting.
         /// Unlike the setters, this has no try, so a write failure reaches the caller.
         /// </summary>
         public void SetEmitionEnabled(bool isEnabled, bool forceUpdate)
         {
+            // Rejects non-necessary commands.
             if (!forceUpdate && isEnabled == _emitionEnabled)
             {
                 return;
             }
             
+            // Executes the command.
             _serialPort.WriteLine("OUTP:STAT " + (isEnabled ? "ON" : "OFF"));
+            // Updates the cached state.
             _emitionEnabled = isEnabled;
         }
 
+        /// <inheritdoc />
         public void Dispose()
         {
             Close();

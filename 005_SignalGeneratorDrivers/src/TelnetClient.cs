@@ -39,6 +39,10 @@ namespace SignalGeneratorDrivers
         {
         }
 
+        /// <summary>
+        /// Both constructors that open right away ignore the result of Open; check IsOpen
+        /// afterwards.
+        /// </summary>
         public TelnetClient(bool open)
             : this("localhost", open)
         {
@@ -108,6 +112,8 @@ namespace SignalGeneratorDrivers
         public async Task WriteLineAsync(string str)
         {
             await WriteAsync(str).ConfigureAwait(false);
+            // Writing the terminator is not marked ConfigureAwait(false), unlike the write before
+            // it.
             await WriteTerminatorAsync();
         }
 
@@ -143,6 +149,8 @@ namespace SignalGeneratorDrivers
         public void ReadBytes(byte[] buffer, int offset, int count)
         {
             CheckOpen();
+            // The number of bytes actually read is discarded; the buffer may be only partly
+            // filled.
             _stream.Read(buffer, offset, count);
         }
 
@@ -182,6 +190,7 @@ namespace SignalGeneratorDrivers
             }
             catch
             {
+                // Connection errors are swallowed; callers must check the result or IsOpen.
                 return false;
             }
         }
@@ -199,6 +208,7 @@ namespace SignalGeneratorDrivers
             if (!IsOpen)
                 return;
 
+            // The stream is closed before the reader and the client.
             _stream.Close();
             _streamReader.Close();
             _client.Close();

@@ -147,6 +147,9 @@ namespace DataProcessorTests
                     aggregator.AddScan(Scans.Create(random, 0, new[] { new Emitter(bin, 1, -30, pairPhases) }));
             }
 
+            if (Directory.Exists("TestCalibration"))
+                Directory.Delete("TestCalibration", true);
+
             var result = aggregator.GetCalibrationDataBySignal(26000, 3000, 2);
 
             var expected = ExpectedPairs(pairPhases);

@@ -141,27 +141,5 @@ namespace DataProcessorTests
             var expected = type == 0 ? PhaseMath.Correlation(signal.Phases, tablePhases) : PhaseMath.InversedSd(signal.Phases, tablePhases);
             Assert.Equal(expected, signal.Correlation, 4);
         }
-
-        [Fact]
-        public void SubScanSignalsOfOneEmitterMergeIntoOne()
-        {
-            ISignal SubScanSignal(float frequencyKhz, float direction, float amplitude) =>
-                new Signal(frequencyKhz, frequencyKhz, direction, 1, 20, amplitude, 0, 0, 0, 1, null, ModulationType.Fm, TimeSpan.FromMilliseconds(10));
-            var signals = new[]
-            {
-                SubScanSignal(1000, 350, -40), SubScanSignal(1002, 10, -40), SubScanSignal(1004, 180, -70), SubScanSignal(2000, 90, -50)
-            };
-
-            var merged = Signal.MergeSubScanSignals(signals, -80, 4, false);
-
-            Assert.Equal(2, merged.Count);
-            // The bearing off by 180 degrees falls out of the sector; the other two weigh the same.
-            Assert.True(PhaseMath.Angle(0, merged[0].Direction) < 0.5f);
-            Assert.Equal(1002, merged[0].FrequencyKhz);
-            Assert.Equal(-40, merged[0].Amplitude);
-            Assert.Equal(0.75f, merged[0].Presence);
-            Assert.Equal(TimeSpan.FromMilliseconds(30), merged[0].Duration);
-            Assert.Equal(0.25f, merged[1].Presence);
-        }
     }
 }

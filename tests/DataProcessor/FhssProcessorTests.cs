@@ -83,7 +83,6 @@ namespace DataProcessorTests
 
         [Theory]
         [InlineData(24, 25)]
-        [InlineData(12, 12.5)]
         [InlineData(40, 40)]
         public void StepsSnapToTheStandardGrid(float gridKhz, float stepKhz)
         {

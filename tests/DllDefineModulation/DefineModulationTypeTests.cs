@@ -25,7 +25,7 @@ namespace Tests.DllDefineModulation
 
         [Theory]
         [InlineData("0000|0000", Type.ZeroImpulses)]
-        // one peak: 70 % of the scans must hold it alone (integer percent: 6 of 9 is 66)
+        // one peak: 70 % of the scans must hold it alone (6 of 9, under 67 %, falls short)
         [InlineData("0100|0100|0100|0100|0100|0100|0100|0000|0000|0000", Type.Am2)]
         [InlineData("0100|0100|0100|0100|0100|0100|0000|0000|0000", Type.Unknown)]
         // two peaks two bins apart: both in a scan, else Unknown (no Chm2 fallback)

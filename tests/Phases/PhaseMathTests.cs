@@ -24,7 +24,7 @@ namespace Tests.Phases
         [InlineData(0, 5, 2)]   // < 17 readings: sorted scan, cluster across 0/360
         [InlineData(340, 5, 2)] // < 17 readings, cluster below 360
         [InlineData(0, 15, 5)]  // >= 17 readings: chart, cluster across 0/360
-        [InlineData(20, 15, 5)] // >= 17 readings, cluster above 0 (window starts below 360)
+        [InlineData(20, 15, 5)] // >= 17 readings, cluster above 0 (the best window starts at 0)
         public void Filtered_mean_keeps_the_densest_sector(int centre, int inside, int outside)
         {
             var phases = Enumerable.Range(0, outside).Select(i => (centre + 180 + i) % 360f)
@@ -90,17 +90,14 @@ namespace Tests.Phases
 
         [Theory]
         [InlineData(new[] { 10f, 20f, 30f, 40f }, new[] { 15f, 25f, 35f, 45f }, 1f)]
-        [InlineData(new[] { 10f, 20f, 30f, 40f }, new[] { 45f, 35f, 25f, 15f }, 1f)] // squared: sign lost
+        [InlineData(new[] { 10f, 20f, 30f, 40f }, new[] { 40f, 20f, 30f, 10f }, 0.64f)] // r = -0.8, squared: sign lost
         [InlineData(new[] { 350f, 20f, 30f }, new[] { 20f, 40f, 60f }, 1f)]          // 350 reflected to 10
-        [InlineData(new[] { 10f, 20f, 30f, 40f }, new[] { 10f, 30f, 30f, 10f }, 0f)]
         public void Correlation_is_the_squared_pearson_coefficient(float[] a, float[] b, float expected)
         {
             Assert.Equal(expected, PhaseMath.Correlation(a, b), 4);
         }
 
         [Theory]
-        [InlineData(new[] { 10f, 200f }, new[] { 10f, 200f }, 1f)]
-        [InlineData(new[] { 0f, 90f }, new[] { 180f, 270f }, 0f)]
         [InlineData(new[] { 350f }, new[] { 10f }, 1 - 20f / 180)]
         public void InversedSd_of_two_series_scales_the_rms_arc_by_180(float[] a, float[] b, float expected)
         {

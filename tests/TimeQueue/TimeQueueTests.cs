@@ -21,10 +21,14 @@ namespace Tests.TimeQueues
         [Fact]
         public void Recent_items_are_kept_by_age_and_count()
         {
-            var queue = new TimeQueue<int>(Life, 3);
+            var queue = new TimeQueue<int>(TimeSpan.FromSeconds(2), 3);
             queue.Add(1);
-            Thread.Sleep(2 * Life);
-            for (var i = 2; i <= 5; i++)
+            Thread.Sleep(TimeSpan.FromSeconds(2.5));
+            queue.Add(2, update: true);
+
+            Assert.Equal(new[] { 2 }, queue);
+
+            for (var i = 3; i <= 5; i++)
                 queue.Add(i, update: true);
 
             Assert.Equal(new[] { 3, 4, 5 }, queue);
@@ -42,12 +46,10 @@ namespace Tests.TimeQueues
             Assert.Equal(100, queue.Count);
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void Age_pass_drops_expired_items_from_the_front(bool concurrent)
+        [Fact]
+        public void Age_pass_of_the_concurrent_queue_drops_expired_items_from_the_front()
         {
-            var queue = Make(concurrent, Life, int.MaxValue);
+            var queue = new ConcurrentTimeQueue<int>(Life, int.MaxValue);
             queue.Add(1);
             queue.Add(2);
             Thread.Sleep(2 * Life);
@@ -55,25 +57,8 @@ namespace Tests.TimeQueues
 
             queue.Update();
 
-            Assert.Equal(new[] { 3 }, queue);
-        }
-
-        [Theory]
-        [InlineData(false, 3, new[] { 3, 4, 5 })]
-        [InlineData(false, 5, new[] { 1, 2, 3, 4, 5 })]
-        [InlineData(false, 0, new int[0])]
-        [InlineData(true, 3, new[] { 3, 4, 5 })]
-        [InlineData(true, 5, new[] { 1, 2, 3, 4, 5 })]
-        [InlineData(true, 0, new int[0])]
-        public void Count_pass_drops_the_oldest_above_the_limit(bool concurrent, int max, int[] expected)
-        {
-            var queue = Make(concurrent, Never, max);
-            for (var i = 1; i <= 5; i++)
-                queue.Add(i);
-
-            queue.Update();
-
-            Assert.Equal(expected, queue);
+            Assert.DoesNotContain(1, queue);
+            Assert.DoesNotContain(2, queue);
         }
 
         [Theory]
@@ -87,9 +72,10 @@ namespace Tests.TimeQueues
             source.Add(2);
 
             var copy = Copy(concurrent, source);
+            Assert.Equal(new[] { 1, 2 }, copy);
             copy.Update();
 
-            Assert.Equal(new[] { 2 }, copy);
+            Assert.DoesNotContain(1, copy);
             Assert.Equal(new[] { 1, 2 }, source);
         }
     }

@@ -7,6 +7,7 @@ namespace TimeQueue
 	public class ConcurrentTimeQueue<T> : ITimeQueue<T>
 	{
 		private ConcurrentQueue<TimeValue<T>> _list;
+		private readonly object _updateLock = new object();
 
 		/// <summary>
 		/// The chained constructor sets lifetime and limit, and then its empty queue is replaced by
@@ -29,21 +30,26 @@ namespace TimeQueue
 
 		public void Update()
 		{
-			var time = System.DateTime.UtcNow;
-			while (_list.Count > 0)
+			// One Update runs at a time: two passes that peek the same expired front item would
+			// otherwise both remove a front item, and the second one would drop a newer item.
+			lock (_updateLock)
 			{
-				TimeValue<T> item;
-				// Items are enqueued in time order, so the front item is the oldest. The scan
-				// stops at the first one still within its lifetime. If another thread empties the
-				// queue first, TryPeek fails and the loop ends.
-				if (_list.TryPeek(out item) && time - item.Time > ItemLifetime)
-					RemoveFirst();
-				else
-					break;
+				var time = System.DateTime.UtcNow;
+				while (_list.Count > 0)
+				{
+					TimeValue<T> item;
+					// Items are enqueued in time order, so the front item is the oldest. The scan
+					// stops at the first one still within its lifetime. If another thread empties the
+					// queue first, TryPeek fails and the loop ends.
+					if (_list.TryPeek(out item) && time - item.Time > ItemLifetime)
+						RemoveFirst();
+					else
+						break;
+				}
+				// The count pass runs after the age pass, so the limit applies only to items that have
+				// not expired. It also stops if another thread takes the last item first.
+				while (_list.Count > 0 && _list.Count > MaxItemCount && TryRemoveFirst()) { }
 			}
-			// The count pass runs after the age pass, so the limit applies only to items that have
-			// not expired. It also stops if another thread takes the last item first.
-			while (_list.Count > 0 && _list.Count > MaxItemCount && TryRemoveFirst()) { }
 		}
 
 		public IEnumerator<T> GetEnumerator()
@@ -64,7 +70,7 @@ namespace TimeQueue
 		}
 		public bool Contains(T item)
 		{
-			return _list.Any(elem => elem.Value.Equals(item));
+			return _list.Any(elem => EqualityComparer<T>.Default.Equals(elem.Value, item));
 		}
 		public void RemoveFirst()
 		{

@@ -101,7 +101,7 @@ namespace TimeQueue
 		/// </summary>
 		public bool Contains(T item)
 		{
-			return _list.Any(e => e.Value.Equals(item));
+			return _list.Any(e => EqualityComparer<T>.Default.Equals(e.Value, item));
 		}
 		/// <summary>
 		/// Removes first element from the queue.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -59,6 +60,50 @@ namespace Tests.TimeQueues
 
             Assert.DoesNotContain(1, queue);
             Assert.DoesNotContain(2, queue);
+        }
+
+        [Fact]
+        public void Concurrent_updates_drop_an_expired_front_item_only_once()
+        {
+            var template = new TimeQueue<int>(TimeSpan.FromSeconds(1), int.MaxValue);
+            for (var i = 0; i < 20000; i++)
+                template.Add(-1);
+            Thread.Sleep(TimeSpan.FromSeconds(1.2));
+            for (var i = 0; i < 100; i++)
+                template.Add(i);
+            // Each round two threads update one copy at once; each must keep the 100 fresh items.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            ConcurrentTimeQueue<int> queue = null;
+            var counts = new List<int>();
+            var round = new Barrier(2, _ =>
+            {
+                if (queue != null)
+                    counts.Add(queue.Count);
+                queue = clock.ElapsedMilliseconds < 500 ? new ConcurrentTimeQueue<int>(template) : null;
+            });
+            var threads = Enumerable.Range(0, 2).Select(_ => new Thread(() =>
+            {
+                for (round.SignalAndWait(); queue != null; round.SignalAndWait())
+                    queue.Update();
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+
+            Assert.All(counts, count => Assert.Equal(100, count));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Contains_finds_a_null_item(bool concurrent)
+        {
+            ITimeQueue<string> queue = concurrent ? new ConcurrentTimeQueue<string>() : new TimeQueue<string>();
+            queue.Add(null);
+            queue.Add("a");
+
+            Assert.True(queue.Contains("a"));
+            Assert.True(queue.Contains(null));
+            Assert.False(queue.Contains("b"));
         }
 
         [Theory]

@@ -247,12 +247,15 @@ namespace Phases
                 }
 
                 //adding processed phase and it's repetitions
+                var index = minPhaseIndex;
                 for (var i = 0; i < minPhaseRepetions; i++)
                 {
                     filteredPhases[position] = minPhase;
-                    // Equal phases all take the amplitude of the first index holding that value,
-                    // not their own amplitude.
-                    var amplitude = inputAmplitudes[minPhaseIndex] - threshold;
+                    // Each equal phase takes its own amplitude, from the next index holding that
+                    // value.
+                    while (phases[index] != minPhase)
+                        index++;
+                    var amplitude = inputAmplitudes[index++] - threshold;
                     amplitudes[position++] = amplitude < 0 ? 0 : amplitude;
                 }
 
@@ -299,10 +302,13 @@ namespace Phases
                 }
 
                 //adding processed phase and it's repetitions
+                var index = minPhaseIndex;
                 for (var i = 0; i < minPhaseRepetions; i++)
                 {
                     filteredPhases[position] = minPhase;
-                    var amplitude = inputAmplitudes[minPhaseIndex] - threshold;
+                    while (phases[index] != minPhase)
+                        index++;
+                    var amplitude = inputAmplitudes[index++] - threshold;
                     amplitudes[position++] = amplitude < 0 ? 0 : amplitude;
                 }
 
@@ -549,9 +555,8 @@ namespace Phases
             // The rented array is returned cleared so that the next renter starts from zero bins.
             FloatArrayPool.Return(phaseChart, true);
 
-            // Unlike the small-list path, this divides by the reading count, not the amplitude
-            // sum. The two paths report the discarded share on different scales.
-            discardedPhasesPart = (amplitudeSum - maxSectorCharge) / phasesCount;
+            // As in the small-list path, this is a fraction of the total clipped amplitude.
+            discardedPhasesPart = (amplitudeSum - maxSectorCharge) / amplitudeSum;
             sectorStart = bestSectorStart;
             // The +1 widens the end to include fractional readings in the last bin. The modulo
             // makes a sector near 360 wrap to a small end, which IsAngleInSector treats as
@@ -598,7 +603,7 @@ namespace Phases
 
             FloatArrayPool.Return(phaseChart, true);
 
-            discardedPhasesPart = (amplitudeSum - maxSectorCharge) / phasesCount;
+            discardedPhasesPart = (amplitudeSum - maxSectorCharge) / amplitudeSum;
             sectorStart = bestSectorStart;
             sectorEnd = (bestSectorStart + sector + 1) % 360;
         }
@@ -655,9 +660,9 @@ namespace Phases
             // readings with 15 inside gives 0.25.
             discardedPhasesPart = (float)(phasesCount - maxSectorCharge) / phasesCount;
             sectorStart = bestSectorStart;
-            // This end has no +1, unlike the weighted paths. Readings with a fraction inside the
-            // last bin, e.g. 30.5 for start 0, fall outside the filter.
-            sectorEnd = (bestSectorStart + sector) % 360;
+            // The +1 keeps readings with a fraction inside the last bin, e.g. 30.5 for start 0, as
+            // the weighted paths do.
+            sectorEnd = (bestSectorStart + sector + 1) % 360;
         }
 
         private static void FilterSmallPhasesList(IReadOnlyList<float> phases, int sector, out float discardedPhasesPart, out int sectorStart, out int sectorEnd)
@@ -745,8 +750,7 @@ namespace Phases
             where T : struct, IPhaseFactor
         {
             // The factor sum is taken before the single-reading check. The result is the share of
-            // the total factor outside the window, divided by the reading count rather than the
-            // factor sum.
+            // the total factor outside the window.
             float sumOfFactor = phases.Sum(p => p.Factor);
 
             var phaseCount = phases.Count;
@@ -787,7 +791,7 @@ namespace Phases
 
             FloatArrayPool.Return(phaseChart, true);
 
-            discardedPhasesPart = (sumOfFactor - maxChartSum) / phaseCount;
+            discardedPhasesPart = (sumOfFactor - maxChartSum) / sumOfFactor;
 
             int sectorEnd = (maxChartFromIndex + sector + 1) % 360;
             // The filter is lazy, so the list is read again when the result is enumerated. Changes
@@ -840,7 +844,7 @@ namespace Phases
 
             FloatArrayPool.Return(phaseChart, true);
 
-            discardedPhasesPart = (sumOfFactor - maxChartSum) / phaseCount;
+            discardedPhasesPart = (sumOfFactor - maxChartSum) / sumOfFactor;
             sectorStart = maxChartFromIndex;
             sectorEnd = (maxChartFromIndex + sector + 1) % 360;
         }
@@ -1160,13 +1164,13 @@ namespace Phases
                 var y = phases2[i];
 
                 // A pair at least 240 apart is taken to straddle zero. The larger value is
-                // reflected as 360 - x so that the pair lands close together before the sums.
+                // unwrapped as x - 360 so that the pair lands close together before the sums.
                 if (Math.Abs(x - y) >= 240)
                 {
                     if (x >= 240)
-                        x = 360 - x;
+                        x -= 360;
                     else
-                        y = 360 - y;
+                        y -= 360;
                 }
 
                 sx += x;

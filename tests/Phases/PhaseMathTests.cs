@@ -16,7 +16,7 @@ namespace Tests.Phases
             var bearings = new List<PhaseFactor> { new(5, 349.5f), new(5, 10.5f), new(1, 100), new(1, 105), new(1, 110) };
 
             Near(0, PhaseMath.CalculatePhase(bearings, 30, out var discarded));
-            Assert.Equal(0.6f, discarded, 4); // factor outside the sector (3) over the reading count (5)
+            Assert.Equal(3f / 13, discarded, 4); // factor outside the sector (3) over the factor sum (13)
         }
 
         [Theory]
@@ -40,7 +40,7 @@ namespace Tests.Phases
         // three strong readings around `centre` (the outer ones inside the sector's edge bins), one below
         // the threshold among them, `weak` readings opposite
         [InlineData(0, 5, 10f / 70)]    // 9 readings: sorted scan; clipped amplitude outside / all clipped amplitude
-        [InlineData(350, 15, 30f / 19)] // 19 readings: chart; clipped amplitude outside / reading count
+        [InlineData(350, 15, 30f / 90)] // 19 readings: chart; the same share, not over the reading count
         public void Amplitude_weighted_mean_follows_the_strongest_sector(int centre, int weak, float expectedDiscarded)
         {
             const float threshold = -80; // dB
@@ -59,12 +59,25 @@ namespace Tests.Phases
         }
 
         [Fact]
+        public void Equal_phases_keep_their_own_amplitudes()
+        {
+            // the first 10 is at the threshold, the second one strong: the sector at 10 outweighs 200
+            var phases = new[] { 10f, 10f, 200f };
+            var amplitudes = new[] { -80f, -60f, -70f };
+
+            Near(10, PhaseMath.CalculatePhase(phases, amplitudes, -80, 30, out var discarded));
+            Near(10, PhaseMath.CalculatePhase(phases.ToList(), amplitudes.ToList(), -80, 30, out var discardedOfList));
+            Assert.Equal(10f / 30, discarded, 4);
+            Assert.Equal(10f / 30, discardedOfList, 4);
+        }
+
+        [Fact]
         public void Factor_overloads_on_arrays_and_a_lone_reading()
         {
             var bearings = new[] { new PhaseFactor(1, 100), new PhaseFactor(4, 354.5f), new PhaseFactor(1, 110), new PhaseFactor(4, 5.5f), new PhaseFactor(1, 120) };
 
             Near(0, PhaseMath.CalculatePhase(bearings, 30, out var discarded));
-            Assert.Equal(0.6f, discarded, 4);
+            Assert.Equal(3f / 11, discarded, 4);
             Assert.Equal(42f, PhaseMath.CalculatePhase(new[] { new PhaseFactor(0, 42) }));
             Assert.Equal(42f, PhaseMath.CalculatePhase(new List<PhaseFactor> { new(0, 42) }));
         }
@@ -91,7 +104,7 @@ namespace Tests.Phases
         [Theory]
         [InlineData(new[] { 10f, 20f, 30f, 40f }, new[] { 15f, 25f, 35f, 45f }, 1f)]
         [InlineData(new[] { 10f, 20f, 30f, 40f }, new[] { 40f, 20f, 30f, 10f }, 0.64f)] // r = -0.8, squared: sign lost
-        [InlineData(new[] { 350f, 20f, 30f }, new[] { 20f, 40f, 60f }, 1f)]          // 350 reflected to 10
+        [InlineData(new[] { 340f, 10f, 40f }, new[] { 20f, 40f, 60f }, 1f)]          // 340 unwrapped to -20
         public void Correlation_is_the_squared_pearson_coefficient(float[] a, float[] b, float expected)
         {
             Assert.Equal(expected, PhaseMath.Correlation(a, b), 4);

@@ -100,15 +100,19 @@ namespace SignalGeneratorDrivers
                 MinLevel = Read("POW? MIN");
                 MaxLevel = Read("POW? MAX");
                 // Reset comes after the limits are read because it sets frequency and level to
-                // MinFrequency and MinLevel.
+                // MinFrequency and MinLevel. The device state is unknown on a new connection, so
+                // the cache is cleared and Reset writes every value.
+                _frequency = _level = null;
+                _emitionEnabled = null;
                 Reset();
 
                 return true;
             }
             catch (Exception)
             {
-                // Any failure, including an unparsable reply, reports false and leaves the client
-                // in whatever state it reached.
+                // Any failure, including an unparsable reply, closes the connection and reports
+                // false.
+                Close();
                 return false;
             }
         }
@@ -126,12 +130,15 @@ namespace SignalGeneratorDrivers
                 MinLevel = await ReadAsync("POW? MIN").ConfigureAwait(false);
                 MaxLevel = await ReadAsync("POW? MAX").ConfigureAwait(false);
                 // Reset sends its commands synchronously even in the async path.
+                _frequency = _level = null;
+                _emitionEnabled = null;
                 Reset();
 
                 return true;
             }
             catch (Exception)
             {
+                Close();
                 return false;
             }
         }

@@ -88,6 +88,8 @@ namespace SignalGeneratorDrivers
             {
                 // If no reply comes within 1000 ms, ReadLine throws TimeoutException. The catch
                 // below then closes the port and returns false.
+                // A port still open from an earlier Initialize is closed first, freeing it.
+                Close();
                 _serialPort = new SerialPort(comPortName, 115200)
                 {
                     ReadTimeout = 1000
@@ -107,6 +109,10 @@ namespace SignalGeneratorDrivers
 
                 // Turn off buzzer.
                 _serialPort.WriteLine("*BUZZER OFF");
+                // The device state is unknown on a new connection, so the cache is cleared and
+                // Reset writes every value.
+                _frequency = _level = null;
+                _emitionEnabled = null;
                 // Reset device.
                 Reset();
 

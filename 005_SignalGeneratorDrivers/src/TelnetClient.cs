@@ -149,15 +149,14 @@ namespace SignalGeneratorDrivers
         public void ReadBytes(byte[] buffer, int offset, int count)
         {
             CheckOpen();
-            // The number of bytes actually read is discarded; the buffer may be only partly
-            // filled.
-            _stream.Read(buffer, offset, count);
+            // Blocks until all count bytes have arrived, however many segments they come in.
+            _stream.ReadExactly(buffer, offset, count);
         }
 
         public async Task ReadBytesAsync(byte[] buffer, int offset, int count)
         {
             CheckOpen();
-            await _stream.ReadAsync(buffer, offset, count);
+            await _stream.ReadExactlyAsync(buffer, offset, count);
         }
         #endregion
 

@@ -49,6 +49,22 @@ namespace Tests.SignalGeneratorDrivers
         }
 
         [Fact]
+        public void InitializeAfterClose_ResetsTheNewDeviceDespiteTheCache()
+        {
+            using var driver = new Sg6000Driver();
+            using (var first = new CompactGenerator())
+            {
+                Assert.True(driver.Initialize(first.Path));
+                driver.Close();
+            }
+
+            using var device = new CompactGenerator();
+            Assert.True(driver.Initialize(device.Path));
+            Assert.Equal(new[] { "*PING?", "*BUZZER OFF", "OUTP:STAT OFF", "FREQ:CW 25000KHZ", "ATT 31" },
+                device.WaitCommands(InitCommands));
+        }
+
+        [Fact]
         public void SilentPort_InitializeFailsAndLeavesPortClosed()
         {
             using var device = new CompactGenerator(silent: true);

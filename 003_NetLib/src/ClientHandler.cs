@@ -53,7 +53,7 @@ namespace NetLib
                 return;
 
             IsWorking = false;
-            Client.GetStream().Close();
+            _stream.Close();
             Client.Close();
         }
 

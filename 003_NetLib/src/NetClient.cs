@@ -70,18 +70,25 @@ namespace NetLib
             RemotePort = port;
 
             _tcp = new System.Net.Sockets.TcpClient();
-            _tcp.Connect(host, port);
+            try
+            {
+                _tcp.Connect(host, port);
+            }
+            catch
+            {
+                _tcp.Close();
+                throw;
+            }
 
             IsWorking = true;
-            // ConnectEvent fires before the stream exists, so Send or TrySend from inside the
-            // handler still sees the previous or null Stream.
-            ConnectEvent?.Invoke(this, EventArgs.Empty);
 
             Stream = new NetStream(_tcp.GetStream(), _tcp.Client.RemoteEndPoint);
             Stream.DataReceivedEvent += StreamDataReceivedEvent;
             Stream.StopEvent += StreamStopEvent;
             // Subscriptions come before Start so no stop or data from the receive loop is missed.
             Stream.Start();
+            // ConnectEvent fires once the new stream runs, so Send from inside the handler uses it.
+            ConnectEvent?.Invoke(this, EventArgs.Empty);
         }
 
         public async Task ConnectInCycleAsync([NotNull] string host, int port)
@@ -90,8 +97,8 @@ namespace NetLib
                 await StopConnectingAsync();
 
             _connecting = true;
-            // StartNew with an async lambda returns a Task of Task; awaiting _connectTask only
-            // waits until the lambda first awaits, not until the loop ends.
+            // StartNew with an async lambda returns a Task of Task; Unwrap makes _connectTask end
+            // only when the loop ends.
             _connectTask = Task.Factory.StartNew(async () =>
             {
                 while (_connecting)
@@ -106,7 +113,7 @@ namespace NetLib
                     if (_connecting)
                         await Task.Delay(ReconnectDelayMilliseconds);
                 }
-            }, TaskCreationOptions.LongRunning);
+            }, TaskCreationOptions.LongRunning).Unwrap();
 
             await _connectTask;
         }
@@ -114,7 +121,8 @@ namespace NetLib
         public async Task StopConnectingAsync()
         {
             _connecting = false;
-            await _connectTask;
+            if (_connectTask != null)
+                await _connectTask;
         }
 
         /// <summary>
@@ -174,6 +182,8 @@ namespace NetLib
             // another.
             if (!IsReconnectRunning)
             {
+                // A success signalled earlier with no waiter must not end a wait for this reconnect.
+                _reconnectSuccessEvent.Reset();
                 IsReconnectRunning = true;
                 Task.Run(() => Reconnect());
             }

@@ -21,6 +21,7 @@ namespace NetLib
     {
         private NetworkStream _networkStream;
         private ClientStatus _status;
+        private readonly object _reconnectionLock = new object();
 
         public event EventHandler<byte[]> DataReadEvent;
 
@@ -109,11 +110,6 @@ namespace NetLib
             // and raises ConnectEvent during construction, before any handler can be attached.
             if (Client.Connected)
                 OnConnect();
-
-            // The listener is started only once, here; it exits when Client disconnects and is not
-            // restarted after Connect or a reconnect.
-            if (AutoReceiveEnabled)
-                Task.Factory.StartNew(LocalClientListener, TaskCreationOptions.LongRunning);
         }
 
         public void Stop()
@@ -144,6 +140,10 @@ namespace NetLib
         {
             _networkStream = Client.GetStream();
             Status = ClientStatus.IsWorking;
+            // Each connection, including one made by Connect or a reconnect, gets its own listener;
+            // it exits when Client disconnects.
+            if (AutoReceiveEnabled)
+                Task.Factory.StartNew(LocalClientListener, TaskCreationOptions.LongRunning);
             ConnectEvent?.Invoke(this, EventArgs.Empty);
         }
 
@@ -177,7 +177,7 @@ namespace NetLib
 
             try
             {
-                await Client.ConnectAsync(host, port).ConfigureAwait(false);
+                await Client.ConnectAsync(host, port, token).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -192,8 +192,8 @@ namespace NetLib
             }
 
             // With auto reconnect on, the failed attempt turns into a background reconnect loop
-            // and Status stays Connecting.
-            if (AutoReconnectEnabled)
+            // and Status stays Connecting; a cancelled attempt does not.
+            if (AutoReconnectEnabled && !token.IsCancellationRequested)
                 StartReconnectionIfNeeded();
             else
                 OnStop();
@@ -209,16 +209,19 @@ namespace NetLib
         public void StartReconnectionIfNeeded()
         {
             // Guards against a second reconnect loop when several reads or writes fail at once.
-            if (!AutoReconnectEnabled || IsReconnectionWorking)
-                return;
+            lock (_reconnectionLock)
+            {
+                if (!AutoReconnectEnabled || IsReconnectionWorking)
+                    return;
 
-            // Closes the current socket before marking Connecting; OnStop sets Stopped, so Status
-            // briefly passes through Stopped.
-            OnStop();
+                // Closes the current socket before marking Connecting; OnStop sets Stopped, so Status
+                // briefly passes through Stopped.
+                OnStop();
 
-            IsReconnectionWorking = true;
-            Status = ClientStatus.Connecting;
-            ReconnectionTask = Task.Run(Reconnection);
+                IsReconnectionWorking = true;
+                Status = ClientStatus.Connecting;
+                ReconnectionTask = Task.Run(Reconnection);
+            }
         }
 
         private async Task LocalClientListener()
@@ -272,11 +275,8 @@ namespace NetLib
 
                 // The previous socket and stream are closed each pass so failed attempts do not
                 // leak TcpClients.
-                if (_networkStream != null)
-                {
-                    _networkStream.Close();
-                    Client.Close();
-                }
+                _networkStream?.Close();
+                Client.Close();
 
                 Client = new TcpClient();
 

@@ -38,11 +38,12 @@ namespace NetLib
             _stopWorkCompletionSource = new TaskCompletionSource<object>();
             // Host must be an IP literal; a host name makes Parse throw before any state changes.
             _tcp = new TcpListener(IPAddress.Parse(host), port);
+            // Started before IsWorking is set, so a port in use leaves the server stopped.
+            _tcp.Start();
             IsWorking = true;
             Host = host;
             Port = port;
 
-            _tcp.Start();
             Task.Factory.StartNew(Work, TaskCreationOptions.LongRunning);
             StartEvent?.Invoke(this, EventArgs.Empty);
         }

@@ -52,6 +52,8 @@ namespace NetLib
         public IReadOnlyList<NetClientSlim> ClientHandlers => _clientHandlers;
 
         private List<NetClientSlim> _clientHandlers;
+
+        private readonly object _clientHandlersLock = new object();
         
         public int BufferSize { get; set; }
         
@@ -71,9 +73,8 @@ namespace NetLib
 
         public void RemoveClient(NetClientSlim client)
         {
-            // Locks the list object in use at entry; since the field is then replaced, later
-            // callers lock a different object.
-            lock (_clientHandlers)
+            // One lock object for every change, since the list itself is replaced on each change.
+            lock (_clientHandlersLock)
             {
                 if (!_clientHandlers.Contains(client))
                     return;
@@ -91,7 +92,7 @@ namespace NetLib
         
         private void ServerOnConnectEvent(object sender, TcpClient client)
         {
-            lock (_clientHandlers)
+            lock (_clientHandlersLock)
             {
                 // Auto reconnect is off because an accepted client has no remote host to dial back
                 // to.
@@ -144,7 +145,7 @@ namespace NetLib
             // Server stop starts first so no new clients arrive while existing ones are stopped.
             var stopTask = Server.Stop();
 
-            lock (_clientHandlers)
+            lock (_clientHandlersLock)
             {
                 foreach (var clientHandler in ClientHandlers)
                 {

@@ -77,10 +77,13 @@ namespace NetLib
         {
             // Ensures StopEvent is raised at most once per Start even when send and receive fail
             // together.
-            if (!IsActive)
-                return;
+            lock (_stream)
+            {
+                if (!IsActive)
+                    return;
 
-            IsActive = false;
+                IsActive = false;
+            }
             _stream.Close();
 
             StopEvent?.Invoke(this, new NetStreamStoppedEventArgs(reason));
@@ -100,7 +103,7 @@ namespace NetLib
             {
                 InnerSend(data, offset, length);
             }
-            catch (SocketException)
+            catch (IOException)
             {
                 Stop(NetStoppedReason.Remote);
                 throw;
@@ -139,7 +142,7 @@ namespace NetLib
             {
                 await InnerSendAsync(dataTemp, offset, length);
             }
-            catch (SocketException)
+            catch (IOException)
             {
                 Stop(NetStoppedReason.Remote);
                 throw;
@@ -228,7 +231,15 @@ namespace NetLib
 
         protected void RaiseOnReceived(byte[] data)
         {
-            DataReceivedEvent?.Invoke(this, data);            
+            try
+            {
+                DataReceivedEvent?.Invoke(this, data);
+            }
+            catch (Exception)
+            {
+                // A throwing handler ends the receive loop, so the stream is stopped and reported.
+                Stop(NetStoppedReason.Exception);
+            }
         }
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using NetLib;
 using Xunit;
@@ -71,6 +73,33 @@ namespace Tests.NetLib
             Assert.False(await retrying.ReconnectionTask.Within());
             Assert.Equal(ClientStatus.Stopped, retrying.Status);
             Assert.False(retrying.IsReconnectionWorking);
+        }
+
+        [Fact]
+        public async Task ConnectHonoursItsTokenAndStartsAutoReceive()
+        {
+            using var listener = Listen();
+            // A cancelled token stops the connect: nothing connects and no retries start.
+            var slim = new NetClientSlim(true) { ReconnectDelay = 50 };
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(
+                () => slim.Connect(Host, listener.Port(), new CancellationToken(true)).Within());
+            Assert.Equal(ClientStatus.Stopped, slim.Status);
+            Assert.False(slim.IsReconnectionWorking);
+
+            // Auto receive asked of the constructor reads once Connect has connected.
+            var received = Signal<string>();
+            slim.DataReadEvent += (s, d) => received.TrySetResult(Text(d));
+            try
+            {
+                Assert.True(await slim.Connect(Host, listener.Port()).Within());
+                using var peer = await listener.AcceptAsync();
+                peer.Write("data");
+                Assert.Equal("data", await received.Task.Within());
+            }
+            finally
+            {
+                slim.Stop();
+            }
         }
     }
 }

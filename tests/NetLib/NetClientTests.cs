@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using NetLib;
 using Xunit;
@@ -43,6 +45,68 @@ namespace Tests.NetLib
             finally
             {
                 client.AutoReconnectEnabled = false;
+                client.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task ConnectHandlerSendsAndWaitForReconnectAwaitsTheCurrentOutage()
+        {
+            using var listener = Listen();
+            var port = listener.Port();
+            var client = new NetClient { ReconnectDelayMilliseconds = 50 };
+            var drops = 0;
+            client.ConnectEvent += (s, e) => client.Send(Bytes("hi"));
+            client.DisconnectEvent += (s, e) => Interlocked.Increment(ref drops);
+            client.Connect(Host, port);
+            try
+            {
+                using (var first = await listener.AcceptAsync())
+                    Assert.Equal("hi", await first.ReadAsync(2));
+
+                // The reconnect after that drop succeeds with nobody waiting; the next drop has no server.
+                using (var second = await listener.AcceptAsync())
+                {
+                    Assert.Equal("hi", await second.ReadAsync(2));
+                    await Until(() => !client.IsReconnectRunning);
+                    listener.Stop();
+                }
+
+                await Until(() => drops == 2);
+                var wait = client.WaitForReconnectAsync();
+                Assert.NotSame(wait, await Task.WhenAny(wait, Task.Delay(500)));
+                using var again = new TcpListener(IPAddress.Loopback, port);
+                again.Start();
+                await wait.Within();
+                Assert.True(client.IsWorking);
+            }
+            finally
+            {
+                client.AutoReconnectEnabled = false;
+                client.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task ConnectInCycleReturnsOnlyOnceConnected()
+        {
+            var port = DeadPort();
+            var client = new NetClient { ReconnectDelayMilliseconds = 50 };
+            var fails = 0;
+            client.ReconnectFailEvent += (s, e) => Interlocked.Increment(ref fails);
+            var cycle = client.ConnectInCycleAsync(Host, port);
+            await Until(() => fails >= 2);
+            Assert.False(cycle.IsCompleted);
+
+            using var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            try
+            {
+                await cycle.Within();
+                Assert.True(client.IsWorking);
+            }
+            finally
+            {
                 client.Stop();
             }
         }

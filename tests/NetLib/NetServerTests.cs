@@ -74,5 +74,28 @@ namespace Tests.NetLib
                 await server.Stop().Within();
             }
         }
+
+        [Fact]
+        public async Task StartOnBusyPortLeavesServerStoppedAndStartableLater()
+        {
+            var server = new NetServer();
+            using var busy = Listen();
+            var port = busy.Port();
+            Assert.False(server.TryStart(Host, port));
+            Assert.False(server.IsWorking);
+            await server.Stop().Within();
+
+            busy.Stop();
+            server.Start(Host, port);
+            try
+            {
+                using var client = new TcpClient(Host, port);
+                await Until(() => server.ClientHandlers.Count == 1);
+            }
+            finally
+            {
+                await server.Stop().Within();
+            }
+        }
     }
 }

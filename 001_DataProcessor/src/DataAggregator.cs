@@ -438,7 +438,7 @@ namespace DataProcessor
 			var handles = new CalibrationPostProcessHandles
 						  {
 							  deviations = calibration.PhaseDeviations.ToArray(),
-							  phases = calibration.Phases.ToArray(),
+							  phases = calibration.Phases.Select(band => band.ToArray()).ToArray(),
 							  amplitudes = calibration.Amplitudes.ToArray()
 						  };
 			// Order matters. Bad bands are repaired first so their 180 degree phases do not skew

@@ -394,7 +394,7 @@ namespace DataProcessor
             {
                 int from1;
                 from1 = from;
-                while (from1 < to)
+                while (from1 <= to)
                 {
                     if (dataScan.Amplitudes[from1] <= innerThreshold)
                     {
@@ -403,8 +403,8 @@ namespace DataProcessor
                     }
 
                     var to1 = GetSignalEndPointIndex(dataScan, innerThreshold, from1, out _);
-                    // The range ends one bin before the returned end index.
-                    yield return new Range(from1, to1 - 1);
+                    // The returned end index is the range's last point above the inner threshold.
+                    yield return new Range(from1, to1);
 
                     from1 = to1 + 1;
                 }
@@ -524,8 +524,8 @@ namespace DataProcessor
         /// <returns>Индекс последней точки сигнала</returns>
         private static int GetSignalEndPointIndex(IAmplitudeBand dataScan, float threshold, int signalStartPointIndex, out float maxAmplitude)
         {
-            // Even a single point above the threshold yields an end index one past the start.
-            var signalEndPointIndex = signalStartPointIndex + 1;
+            // A single point above the threshold is its own end point.
+            var signalEndPointIndex = signalStartPointIndex;
             maxAmplitude = dataScan.Amplitudes[signalStartPointIndex];
             for (int i = signalStartPointIndex + 1; i < dataScan.Count; i++)
             {

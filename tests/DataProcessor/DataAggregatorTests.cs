@@ -139,12 +139,14 @@ namespace DataProcessorTests
         {
             var random = new Random(5);
             var pairPhases = new[] { 10f, 120f, 240f, 300f };
+            // Step 5 stands out: only the post-processed copy smooths it, not the result.
+            var outlierPhases = new[] { 100f, 210f, 330f, 30f };
             var aggregator = new DataAggregator(Receivers, true);
             for (var step = 0; step < 10; step++)
             {
                 var bin = Utilities.GetSampleNumber(26000 + 3000 * step);
                 for (var i = 0; i < 2; i++)
-                    aggregator.AddScan(Scans.Create(random, 0, new[] { new Emitter(bin, 1, -30, pairPhases) }));
+                    aggregator.AddScan(Scans.Create(random, 0, new[] { new Emitter(bin, 1, -30, step == 5 ? outlierPhases : pairPhases) }));
             }
 
             if (Directory.Exists("TestCalibration"))
@@ -152,9 +154,9 @@ namespace DataProcessorTests
 
             var result = aggregator.GetCalibrationDataBySignal(26000, 3000, 2);
 
-            var expected = ExpectedPairs(pairPhases);
             for (var step = 0; step < 10; step++)
             {
+                var expected = ExpectedPairs(step == 5 ? outlierPhases : pairPhases);
                 for (var pair = 0; pair < 10; pair++)
                     Assert.True(PhaseMath.Angle(expected[pair], result.Phases[step][pair]) < 3, $"step {step} pair {pair}: {result.Phases[step][pair]} vs {expected[pair]}");
                 Assert.All(result.Amplitudes[step], amplitude => Assert.Equal(-30, amplitude, 0));

@@ -46,6 +46,7 @@ namespace DataProcessorTests
 
             Assert.Equal(2, signals.Count);
             Assert.Equal(Utilities.GetFrequencyKhz(2, 3000), signals[0].FrequencyKhz, 1);
+            Assert.Equal(3000, Utilities.GetSampleNumber(signals[0].CentralFrequencyKhz, 2));
             Assert.Equal(-40, signals[0].Amplitude);
             // The triangle crosses -80 a third of a bin outside its 3rd bins on either side.
             Assert.Equal(20f / 3 * Utilities.SampleWidthKhz, signals[0].BandwidthKhz, 1);

@@ -72,13 +72,15 @@ namespace DataProcessorTests
         }
 
         [Fact]
-        public void BearingsGroupAcrossNorthAndFewSignalsMakeNoNetwork()
+        public void BearingsGroupAcrossNorthAndFewSignalsOrOneChannelMakeNoNetwork()
         {
             var random = new Random(21);
             var network = new FhssProcessor(new RadioSourceStorage()).FindNetworks(Hops(random, 30000, 25, 41, 359).ToList()).Single();
 
             Assert.True(PhaseMath.Angle(359, network.Directions.Single()) < 2);
             Assert.Empty(new FhssProcessor(new RadioSourceStorage()).FindNetworks(Hops(random, 30000, 25, 3, 45, 3).ToList()));
+            // Many bursts on one channel hop nowhere: no step, no network.
+            Assert.Empty(new FhssProcessor(new RadioSourceStorage()).FindNetworks(Enumerable.Range(0, 20).Select(_ => Impulse(50000, 300)).ToList()));
         }
 
         [Theory]

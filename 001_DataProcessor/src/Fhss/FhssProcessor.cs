@@ -69,7 +69,10 @@ namespace DataProcessor.Fhss
             // more networks, one per bearing group that passes the size checks.
             List<IFhssNetwork> networks = ranges
                 .Select(r => signalsWoFrs.Where(s => r.Contains(s.Signal.FrequencyKhz)).ToList())
-                .SelectMany(ProcessNetworkRangeSignals).Select(n => CreateFhssNetwork(n, fixedRadioSources)).ToList();
+                .SelectMany(ProcessNetworkRangeSignals)
+                // Signals closer than the step threshold sit on one channel, which has no step.
+                .Where(n => n.Range.EndFrequencyKhz - n.Range.StartFrequencyKhz >= _config.StepFrequencyThreshold)
+                .Select(n => CreateFhssNetwork(n, fixedRadioSources)).ToList();
             return networks;
         }
 
@@ -134,14 +137,14 @@ namespace DataProcessor.Fhss
                 index++;
             }
 
-            // Gaps are written back over the front of the list in place; the last two slots hold
-            // stale frequencies and are cut off below.
-            for (int i = 2; i < signalFrequencies.Count; i++)
+            // Gaps are written back over the front of the list in place; the last slot holds a
+            // stale frequency and is cut off below.
+            for (int i = 1; i < signalFrequencies.Count; i++)
             {
-                signalFrequencies[i - 2] = signalFrequencies[i] - signalFrequencies[i - 1];
+                signalFrequencies[i - 1] = signalFrequencies[i] - signalFrequencies[i - 1];
             }
 
-            signalFrequencies.RemoveRange(signalFrequencies.Count - 2, 2);
+            signalFrequencies.RemoveAt(signalFrequencies.Count - 1);
             signalFrequencies.Sort();
 
             float step = signalFrequencies.QuickSelect(signalFrequencies.Count / 2);

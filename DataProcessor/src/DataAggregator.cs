@@ -35,7 +35,7 @@ namespace DataProcessor
 			this._receiversIndexes = receiversIndexes;
 			this._receiverScanAggregators = new IReceiverScanAggregator[receiversIndexes.Length];
 			this._flushOnBandNumberChanged = flushOnBandNumberChanged;
-			this._amplitudeCalculator = AmplitudeCalculatorFactoryExtensions.CreateCalculator(AmplitudeCalculatorFactory.Instance);
+			this._amplitudeCalculator = AmplitudeCalculatorFactory.Instance.CreateCalculator();
 			for (int i = 0; i < this._receiverScanAggregators.Length; i++)
 			{
 				this._receiverScanAggregators[i] = new ReceiverScanAggregator(flushOnBandNumberChanged);
@@ -46,21 +46,21 @@ namespace DataProcessor
 		{
 			for (int i = 0; i < this._receiversIndexes.Length; i++)
 			{
-				IReceiverScan ssrc = fpgaDataScan.Scans[this._receiversIndexes[i]];
+				IReceiverScan receiverScan = fpgaDataScan.Scans[this._receiversIndexes[i]];
 				// A scan from a different band discards everything gathered so far. Resetting i to
 				// -1 restarts the loop so every receiver, including those already handled, takes
 				// this scan into the emptied aggregators. After Clear the Scans.Count check fails,
 				// so the restart cannot repeat.
 				if (this._flushOnBandNumberChanged
 					&& this._receiverScanAggregators[i].Scans.Count > 0
-					&& ssrc.BandNumber != this._receiverScanAggregators[i].Scans[0].BandNumber)
+					&& receiverScan.BandNumber != this._receiverScanAggregators[i].Scans[0].BandNumber)
 				{
 					this.Clear();
 					i = -1;
 					continue;
 				}
 
-				this._receiverScanAggregators[i].AddScan(ssrc);
+				this._receiverScanAggregators[i].AddScan(receiverScan);
 			}
 
 			this.DataCount++;
@@ -95,13 +95,13 @@ namespace DataProcessor
 			// (0,1),(0,2),(0,3),(0,4),(1,2),...,(3,4). Five receivers give the 10 pairs, so at
 			// least five aggregators must exist. Scan counts are taken from receiver 0.
 			List<float>[] result = new List<float>[10];
-			int test = this._receiverScanAggregators[0].Scans.Count;
+			int scanCount = this._receiverScanAggregators[0].Scans.Count;
 			for (int i = 0; i < 10; i++)
 			{
-				result[i] = new List<float>(test * length);
+				result[i] = new List<float>(scanCount * length);
 			}
 			float[] levels = this.GetThresholdLevels(startPoint, endPoint, out float[] noiseLevels);
-			for (int j = 0; j < test; j++)
+			for (int j = 0; j < scanCount; j++)
 			{
 				int index = 0;
 				for (int i1 = 0; i1 < 5; i1++)
@@ -194,8 +194,7 @@ namespace DataProcessor
 				var amps = this._receiverScanAggregators[receiverIndex].Scans[i].Amplitudes;
 				for (int j = startPoint; j < endPoint; j++)
 				{
-					float amp = amps[j];
-					levels[(byte)-amp]++;
+					levels[(byte)-amps[j]]++;
 				}
 			}
 
@@ -265,7 +264,7 @@ namespace DataProcessor
 		{
 			// One band per stepKhz over 30000 kHz starting at 25000 kHz. For example, stepKhz 100
 			// gives 300 bands, and band i spans 25000+100i to 25100+100i kHz.
-			int count = (int)(30000f / stepKhz);
+			int count = (int)(Utilities.BandWidthKhz / stepKhz);
 			float[] phaseDeviations = new float[count];
 			var result = new float[count][];
 			var amplitudes = new float[count][];
@@ -274,8 +273,8 @@ namespace DataProcessor
 				count,
 				i =>
 				{
-					int startPoint = Utilities.GetSampleNumber(25000f + (stepKhz * i));
-					int endPoint = Utilities.GetSampleNumber(25000f + (stepKhz * (i + 1)));
+					int startPoint = Utilities.GetSampleNumber(Utilities.FirstBandStartKhz + (stepKhz * i));
+					int endPoint = Utilities.GetSampleNumber(Utilities.FirstBandStartKhz + (stepKhz * (i + 1)));
 					var (data, amps) = this.CalculateCalibrationData(startPoint, endPoint);
 					amplitudes[i] = amps;
 					result[i] = AverageCalibrationData(data, i, phaseDeviations);
@@ -286,7 +285,7 @@ namespace DataProcessor
 
 		public BandCalibrationResult GetCalibrationDataBySignal(float startFrequencyKhz, float stepKhz, int scanCount)
 		{
-			int count = (int)(30000f / stepKhz);
+			int count = (int)(Utilities.BandWidthKhz / stepKhz);
 			float[][] result = new float[count][];
 			float[][] amplitudes = new float[count][];
 			float[] phaseDeviations = new float[count];

@@ -156,9 +156,9 @@ namespace DataProcessor
                 }
             }
 
-            // Bin count plus the two fractional edges, scaled by the per-bin width 3.051944.
+            // Bin count plus the two fractional edges, scaled by the bin width (3.051944 kHz).
             // Example: From=100, To=104, parts 0.8 and 0.5 give 5.3*3.051944 ≈ 16.18.
-            var bandwidth = (range.To - range.From + backwardPart + forwardPart) * 3.051944f;
+            var bandwidth = (range.To - range.From + backwardPart + forwardPart) * Utilities.SampleWidthKhz;
             // A near-zero width is replaced by 1 so the assertion below and later consumers never
             // see zero or negative widths.
             if (bandwidth < 0.001f)
@@ -306,7 +306,7 @@ namespace DataProcessor
         private SignalModulation GetSignalModulation(IDataScan dataScan, float threshold, Range range)
         {
             // A failure in modulation detection must not stop signal detection, so it is logged
-            // and the signal is returned with modulation -1.
+            // and the signal is returned with modulation Unknown.
             try
             {
                 var bands = dataScan.GetAmplitudeBands(range.From, range.To);
@@ -315,7 +315,7 @@ namespace DataProcessor
             catch (Exception e)
             {
                 MessageLogger.Error(e, "Modulation definition exception");
-                return (SignalModulation)(-1);
+                return SignalModulation.Unknown;
             }
         }
 
@@ -328,7 +328,7 @@ namespace DataProcessor
         /// <returns>Тип модуляции</returns>
         private SignalModulation GetSignalModulation(IAmplitudeScan dataScan, float threshold, Range range)
         {
-            return (SignalModulation)(-1);
+            return SignalModulation.Unknown;
         }
 
         /// <summary>
@@ -348,7 +348,6 @@ namespace DataProcessor
             // the scan.
             IEnumerable<Range> GetSignalRanges(int startIndex, int endIndex)
             {
-                Range definedRange;
                 var current = startIndex;
                 while (current < endIndex)
                 {
@@ -360,10 +359,9 @@ namespace DataProcessor
 
                     var end = GetSignalEndPointIndex(dataScan, threshold, current, out var maxAmplitude);
 
-                    // Run width in kHz at 3.051944 per bin, compared with the narrow-signal limit
-                    // from settings.
-                    var percentStraightSignal = (end - current + 1) * 3.051944f;
-                    if (percentStraightSignal < Config.Instance.DirectionFindingSettings.StraightSignalWidthKhz)
+                    // Run width in kHz, compared with the narrow-signal limit from settings.
+                    var signalWidthKhz = (end - current + 1) * Utilities.SampleWidthKhz;
+                    if (signalWidthKhz < Config.Instance.DirectionFindingSettings.StraightSignalWidthKhz)
                     {
                         // A narrow run whose first point exceeds the threshold by less than the
                         // configured margin is skipped one bin at a time, not as a whole run.
@@ -381,8 +379,7 @@ namespace DataProcessor
 
                     foreach (var range in GetSignalRangesFromSignalScan(innerThreshold, current, end))
                     {
-                        definedRange = range;
-                        yield return definedRange;
+                        yield return range;
                     }
 
                     // Continue after the whole run so its bins are not scanned again.
@@ -392,8 +389,7 @@ namespace DataProcessor
 
             IEnumerable<Range> GetSignalRangesFromSignalScan(float innerThreshold, int from, int to)
             {
-                int from1;
-                from1 = from;
+                var from1 = from;
                 while (from1 <= to)
                 {
                     if (dataScan.Amplitudes[from1] <= innerThreshold)

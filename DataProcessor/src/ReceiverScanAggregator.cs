@@ -74,7 +74,7 @@ namespace DataProcessor
         public IAmplitudeScan GetSpectrum()
         {
             // The merged spectrum is built from all scans held since the last flush or Clear.
-            return DataExtensions.MergeSpectrum(Scans);
+            return Scans.MergeSpectrum();
         }
     }
 }

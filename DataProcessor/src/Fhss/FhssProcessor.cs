@@ -113,7 +113,7 @@ namespace DataProcessor.Fhss
         /// </summary>
         private float GetStep(IReadOnlyList<ImpulseSignal> networkSignals, float frequencyThreshold)
         {
-            // Throws for four signals or fewer, though the message says three.
+            // Throws for three signals or fewer, though the message says fewer than three.
             if (networkSignals.Count <= 3)
                 throw new ArgumentException("Can't find step for network with less than 3 signals");
             var sortedSignals = networkSignals.ToList();

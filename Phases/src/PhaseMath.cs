@@ -121,11 +121,11 @@ namespace Phases
             return AveragePhase(filteredPhasesAndFactors);
         }
 
-        public static float CalculatePhase(IReadOnlyList<float> phases, IReadOnlyList<float> ampltitudes, float threshold, int sector)
+        public static float CalculatePhase(IReadOnlyList<float> phases, IReadOnlyList<float> amplitudes, float threshold, int sector)
         {
             float discardedPhasesPart;
 
-            return CalculatePhase(phases, ampltitudes, threshold, sector, out discardedPhasesPart);
+            return CalculatePhase(phases, amplitudes, threshold, sector, out discardedPhasesPart);
         }
 
         public static float CalculatePhase<T>(T[] phases)
@@ -158,31 +158,31 @@ namespace Phases
             return AveragePhase(phases,filteredPhasesStart, filteredPhasesEnd);
         }
 
-        public static float CalculatePhase(float[] phases, float[] ampltitudes, float threshold, int sector)
+        public static float CalculatePhase(float[] phases, float[] amplitudes, float threshold, int sector)
         {
             float discardedPhasesPart;
 
-            return CalculatePhase(phases, ampltitudes, threshold, sector, out discardedPhasesPart);
+            return CalculatePhase(phases, amplitudes, threshold, sector, out discardedPhasesPart);
         }
 
-        public static float CalculatePhase(IReadOnlyList<float> phases, IReadOnlyList<float> ampltitudes, float threshold, int sector, out float discardedPhasesPart)
+        public static float CalculatePhase(IReadOnlyList<float> phases, IReadOnlyList<float> amplitudes, float threshold, int sector, out float discardedPhasesPart)
         {
             int filteredPhasesStart;
             int filteredPhasesEnd;
 
-            FilterPhases(phases, ampltitudes, threshold, sector, out discardedPhasesPart, out filteredPhasesStart, out filteredPhasesEnd);
+            FilterPhases(phases, amplitudes, threshold, sector, out discardedPhasesPart, out filteredPhasesStart, out filteredPhasesEnd);
 
-            return AveragePhase(phases, ampltitudes, threshold, filteredPhasesStart, filteredPhasesEnd);
+            return AveragePhase(phases, amplitudes, threshold, filteredPhasesStart, filteredPhasesEnd);
         }
 
-        public static float CalculatePhase(float[] phases, float[] ampltitudes, float threshold, int sector, out float discardedPhasesPart)
+        public static float CalculatePhase(float[] phases, float[] amplitudes, float threshold, int sector, out float discardedPhasesPart)
         {
             int filteredPhasesStart;
             int filteredPhasesEnd;
 
-            FilterPhases(phases, ampltitudes, threshold, sector, out discardedPhasesPart, out filteredPhasesStart, out filteredPhasesEnd);
+            FilterPhases(phases, amplitudes, threshold, sector, out discardedPhasesPart, out filteredPhasesStart, out filteredPhasesEnd);
 
-            return AveragePhase(phases, ampltitudes, threshold, filteredPhasesStart, filteredPhasesEnd);
+            return AveragePhase(phases, amplitudes, threshold, filteredPhasesStart, filteredPhasesEnd);
         }
 
         #endregion
@@ -224,7 +224,7 @@ namespace Phases
                 //finding first not processed phase (p > lastProcessedPhase)
                 var minPhase = float.MaxValue;
                 var minPhaseIndex = 0;
-                var minPhaseRepetions = 0;
+                var minPhaseRepetitions = 0;
 
                 for (var i = 0; i < phases.Count; i++)
                 {
@@ -238,17 +238,17 @@ namespace Phases
                     {
                         minPhase = phases[i];
                         minPhaseIndex = i;
-                        minPhaseRepetions = 1;
+                        minPhaseRepetitions = 1;
                     }
                     else if (phases[i] == minPhase)
                     {
-                        minPhaseRepetions++;
+                        minPhaseRepetitions++;
                     }
                 }
 
                 //adding processed phase and it's repetitions
                 var index = minPhaseIndex;
-                for (var i = 0; i < minPhaseRepetions; i++)
+                for (var i = 0; i < minPhaseRepetitions; i++)
                 {
                     filteredPhases[position] = minPhase;
                     // Each equal phase takes its own amplitude, from the next index holding that
@@ -282,7 +282,7 @@ namespace Phases
                 //finding first not processed phase (p > lastProcessedPhase)
                 var minPhase = float.MaxValue;
                 var minPhaseIndex = 0;
-                var minPhaseRepetions = 0;
+                var minPhaseRepetitions = 0;
 
                 for (var i = 0; i < phases.Length; i++)
                 {
@@ -293,17 +293,17 @@ namespace Phases
                     {
                         minPhase = phases[i];
                         minPhaseIndex = i;
-                        minPhaseRepetions = 1;
+                        minPhaseRepetitions = 1;
                     }
                     else if (phases[i] == minPhase)
                     {
-                        minPhaseRepetions++;
+                        minPhaseRepetitions++;
                     }
                 }
 
                 //adding processed phase and it's repetitions
                 var index = minPhaseIndex;
-                for (var i = 0; i < minPhaseRepetions; i++)
+                for (var i = 0; i < minPhaseRepetitions; i++)
                 {
                     filteredPhases[position] = minPhase;
                     while (phases[index] != minPhase)
@@ -342,64 +342,64 @@ namespace Phases
             // This is a two-pointer scan over the sorted readings treated as a ring. i is the
             // sector's first reading and this index is one past its last, wrapping through
             // UpdateIndex. The sum always covers readings i up to the index, exclusive.
-            var endFirsatPhaseIndex = 1; // in case array is ordered (first element is not in filtered sector)
+            var endFirstPhaseIndex = 1; // in case array is ordered (first element is not in filtered sector)
             var maxSectorAmplitude = float.MinValue;
             var maxSectorStartIndex = 0;
             var maxSectorCount = 0;
             var amplitudeSum = 0f;
-            var maxSectorhAmplitude = amplitudesSorted[0];
+            var sectorAmplitude = amplitudesSorted[0];
 
             for (var i = 0; i < phasesSorted.Length; i++)
             {
                 amplitudeSum += amplitudesSorted[i];
 
-                if (i == endFirsatPhaseIndex)
+                if (i == endFirstPhaseIndex)
                 {
-                    maxSectorhAmplitude += amplitudesSorted[endFirsatPhaseIndex];
-                    endFirsatPhaseIndex = UpdateIndex(endFirsatPhaseIndex, phasesCount);
+                    sectorAmplitude += amplitudesSorted[endFirstPhaseIndex];
+                    endFirstPhaseIndex = UpdateIndex(endFirstPhaseIndex, phasesCount);
                 }
 
                 // Once the end index has wrapped below i, the gap is measured across 360. For
                 // example, i at 350 and end at 10 gives 360 + 10 - 350 = 20.
-                var sectorAngle = i < endFirsatPhaseIndex
-                    ? phasesSorted[endFirsatPhaseIndex] - phasesSorted[i]
-                    : 360 + phasesSorted[endFirsatPhaseIndex] - phasesSorted[i]; //phase angle
+                var sectorAngle = i < endFirstPhaseIndex
+                    ? phasesSorted[endFirstPhaseIndex] - phasesSorted[i]
+                    : 360 + phasesSorted[endFirstPhaseIndex] - phasesSorted[i]; //phase angle
 
                 // The end index grows while the next reading still lies within the sector width of
                 // reading i. It stops on reaching i itself, so a full lap never counts a reading
                 // twice.
-                while (sectorAngle <= sector && endFirsatPhaseIndex != i)
+                while (sectorAngle <= sector && endFirstPhaseIndex != i)
                 {
-                    maxSectorhAmplitude += amplitudesSorted[endFirsatPhaseIndex];
-                    endFirsatPhaseIndex = UpdateIndex(endFirsatPhaseIndex, phasesCount);
-                    sectorAngle = i < endFirsatPhaseIndex
-                        ? phasesSorted[endFirsatPhaseIndex] - phasesSorted[i]
-                        : 360 + phasesSorted[endFirsatPhaseIndex] - phasesSorted[i];
+                    sectorAmplitude += amplitudesSorted[endFirstPhaseIndex];
+                    endFirstPhaseIndex = UpdateIndex(endFirstPhaseIndex, phasesCount);
+                    sectorAngle = i < endFirstPhaseIndex
+                        ? phasesSorted[endFirstPhaseIndex] - phasesSorted[i]
+                        : 360 + phasesSorted[endFirstPhaseIndex] - phasesSorted[i];
                 }
 
-                if (i < endFirsatPhaseIndex)
+                if (i < endFirstPhaseIndex)
                 {
                     //subrange
-                    if (maxSectorhAmplitude > maxSectorAmplitude)
+                    if (sectorAmplitude > maxSectorAmplitude)
                     {
-                        maxSectorCount = endFirsatPhaseIndex - i;
+                        maxSectorCount = endFirstPhaseIndex - i;
                         maxSectorStartIndex = i;
-                        maxSectorAmplitude = maxSectorhAmplitude;
+                        maxSectorAmplitude = sectorAmplitude;
                     }
                 }
-                else if (maxSectorhAmplitude > maxSectorAmplitude)
+                else if (sectorAmplitude > maxSectorAmplitude)
                 {
                     // In the wrapped case the sector runs from i to the end of the array and then
                     // from the start up to the end index. Its size is the count minus the gap
                     // between the two pointers.
-                    maxSectorCount = phasesCount - (i - endFirsatPhaseIndex);
+                    maxSectorCount = phasesCount - (i - endFirstPhaseIndex);
                     maxSectorStartIndex = i;
-                    maxSectorAmplitude = maxSectorhAmplitude;
+                    maxSectorAmplitude = sectorAmplitude;
                 }
 
                 // Reading i leaves the window before i advances. This keeps the running sum equal
                 // to the amplitudes from i+1 up to the end index.
-                maxSectorhAmplitude -= amplitudesSorted[i];
+                sectorAmplitude -= amplitudesSorted[i];
             }
 
             // The share discarded here is a fraction of total clipped amplitude. If every
@@ -429,54 +429,54 @@ namespace Phases
                 return;
             }
 
-            var endFirsatPhaseIndex = 1; // in case array is ordered (first element is not in filtered sector)
+            var endFirstPhaseIndex = 1; // in case array is ordered (first element is not in filtered sector)
             var maxSectorAmplitude = float.MinValue;
             var maxSectorStartIndex = 0;
             var maxSectorCount = 0;
             var amplitudeSum = 0f;
-            var maxSectorhAmplitude = amplitudesSorted[0];
+            var sectorAmplitude = amplitudesSorted[0];
 
             for (var i = 0; i < phasesSorted.Length; i++)
             {
                 amplitudeSum += amplitudesSorted[i];
 
-                if (i == endFirsatPhaseIndex)
+                if (i == endFirstPhaseIndex)
                 {
-                    maxSectorhAmplitude += amplitudesSorted[endFirsatPhaseIndex];
-                    endFirsatPhaseIndex = UpdateIndex(endFirsatPhaseIndex, phasesCount);
+                    sectorAmplitude += amplitudesSorted[endFirstPhaseIndex];
+                    endFirstPhaseIndex = UpdateIndex(endFirstPhaseIndex, phasesCount);
                 }
 
-                var sectorAngle = i < endFirsatPhaseIndex
-                    ? phasesSorted[endFirsatPhaseIndex] - phasesSorted[i]
-                    : 360 + phasesSorted[endFirsatPhaseIndex] - phasesSorted[i]; //phase angle
+                var sectorAngle = i < endFirstPhaseIndex
+                    ? phasesSorted[endFirstPhaseIndex] - phasesSorted[i]
+                    : 360 + phasesSorted[endFirstPhaseIndex] - phasesSorted[i]; //phase angle
 
-                while (sectorAngle <= sector && endFirsatPhaseIndex != i)
+                while (sectorAngle <= sector && endFirstPhaseIndex != i)
                 {
-                    maxSectorhAmplitude += amplitudesSorted[endFirsatPhaseIndex];
-                    endFirsatPhaseIndex = UpdateIndex(endFirsatPhaseIndex, phasesCount);
-                    sectorAngle = i < endFirsatPhaseIndex
-                        ? phasesSorted[endFirsatPhaseIndex] - phasesSorted[i]
-                        : 360 + phasesSorted[endFirsatPhaseIndex] - phasesSorted[i];
+                    sectorAmplitude += amplitudesSorted[endFirstPhaseIndex];
+                    endFirstPhaseIndex = UpdateIndex(endFirstPhaseIndex, phasesCount);
+                    sectorAngle = i < endFirstPhaseIndex
+                        ? phasesSorted[endFirstPhaseIndex] - phasesSorted[i]
+                        : 360 + phasesSorted[endFirstPhaseIndex] - phasesSorted[i];
                 }
 
-                if (i < endFirsatPhaseIndex)
+                if (i < endFirstPhaseIndex)
                 {
                     //subrange
-                    if (maxSectorhAmplitude > maxSectorAmplitude)
+                    if (sectorAmplitude > maxSectorAmplitude)
                     {
-                        maxSectorCount = endFirsatPhaseIndex - i;
+                        maxSectorCount = endFirstPhaseIndex - i;
                         maxSectorStartIndex = i;
-                        maxSectorAmplitude = maxSectorhAmplitude;
+                        maxSectorAmplitude = sectorAmplitude;
                     }
                 }
-                else if (maxSectorhAmplitude > maxSectorAmplitude)
+                else if (sectorAmplitude > maxSectorAmplitude)
                 {
-                    maxSectorCount = phasesCount - (i - endFirsatPhaseIndex);
+                    maxSectorCount = phasesCount - (i - endFirstPhaseIndex);
                     maxSectorStartIndex = i;
-                    maxSectorAmplitude = maxSectorhAmplitude;
+                    maxSectorAmplitude = sectorAmplitude;
                 }
 
-                maxSectorhAmplitude -= amplitudesSorted[i];
+                sectorAmplitude -= amplitudesSorted[i];
             }
 
             discardedPhasesPart = (amplitudeSum - maxSectorAmplitude) / amplitudeSum;
@@ -1005,11 +1005,10 @@ namespace Phases
                 // which matches how the chart was built.
                 if (amplitudes[index] > threshold && IsAngleInSector(phase, from, to))
                 {
-                    var p = phases[index];
                     var a = amplitudes[index] - threshold;
 
-                    x += Cos(p)*a;
-                    y += Sin(p)*a;
+                    x += Cos(phase)*a;
+                    y += Sin(phase)*a;
                 }
             }
 
@@ -1031,11 +1030,10 @@ namespace Phases
                 var phase = phases[index];
                 if (amplitudes[index] > threshold && IsAngleInSector(phase, from, to))
                 {
-                    var p = phases[index];
                     var a = amplitudes[index] - threshold;
 
-                    x += Cos(p)*a;
-                    y += Sin(p)*a;
+                    x += Cos(phase)*a;
+                    y += Sin(phase)*a;
                 }
             }
 
@@ -1252,7 +1250,7 @@ namespace Phases
             }
 
             // This is a factor-weighted RMS deviation. A zero total factor gives NaN.
-            return (float) Math.Sqrt(1 * sd / fact);
+            return (float) Math.Sqrt(sd / fact);
         }
 
         public static float StandardDeviation(float[] phases1, float[] phases2)

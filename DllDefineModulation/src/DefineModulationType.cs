@@ -167,13 +167,13 @@ namespace DllDefineModulation
 
         private static int GetImpulseNumberInScan(bool[] scan)
         {
-            var impulsePlace = 0;
+            var impulseNumber = 0;
             for (int i = 0; i < scan.Length; i++)
             {
                 if (scan[i])
-                    impulsePlace++;
+                    impulseNumber++;
             }
-            return impulsePlace;
+            return impulseNumber;
         }
 
         private static int GetImpulseNumberInResult(bool[] result, List<int> impulsePlace)

@@ -395,15 +395,15 @@ namespace NetLib
             // A count of zero returns 0 without reading.
             while (count - additionalOffset != 0)
             {
-                var readed = _networkStream.Read(buffer, offset + additionalOffset, count - additionalOffset);
+                var readCount = _networkStream.Read(buffer, offset + additionalOffset, count - additionalOffset);
 
-                if (readed == 0)
+                if (readCount == 0)
                 {
                     StartReconnectionIfNeeded();
                     return additionalOffset;
                 }
 
-                additionalOffset += readed;
+                additionalOffset += readCount;
             }
 
             return additionalOffset;
@@ -423,17 +423,17 @@ namespace NetLib
 
             while (count - additionalOffset != 0)
             {
-                var readed =
+                var readCount =
                     await _networkStream.ReadAsync(buffer, offset + additionalOffset, count - additionalOffset)
                     .ConfigureAwait(false);
 
-                if (readed == 0)
+                if (readCount == 0)
                 {
                     StartReconnectionIfNeeded();
                     return additionalOffset;
                 }
 
-                additionalOffset += readed;
+                additionalOffset += readCount;
             }
 
             return additionalOffset;

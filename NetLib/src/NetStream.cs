@@ -130,8 +130,6 @@ namespace NetLib
         /// <exception cref="InvalidOperationException"><c>InvalidOperationException</c>.</exception>
         public async Task SendAsync(byte[] data, int offset, int length)
         {
-            var dataTemp = data;
-
             if (!IsActive || !_stream.CanWrite)
             {
                 Stop(NetStoppedReason.Remote);
@@ -140,7 +138,7 @@ namespace NetLib
 
             try
             {
-                await InnerSendAsync(dataTemp, offset, length);
+                await InnerSendAsync(data, offset, length);
             }
             catch (IOException)
             {

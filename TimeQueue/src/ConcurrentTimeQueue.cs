@@ -74,12 +74,10 @@ namespace TimeQueue
 		}
 		public void RemoveFirst()
 		{
-			TimeValue<T> _;
 			_list.TryDequeue(out _);
 		}
 		public bool TryRemoveFirst()
 		{
-			TimeValue<T> _;
 			return _list.TryDequeue(out _);
 		}
 

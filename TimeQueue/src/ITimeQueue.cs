@@ -43,7 +43,7 @@ namespace TimeQueue
 		/// <param name="item">Item to find</param>
 		bool Contains(T item);
 		/// <summary>
-		/// Removeses first item.
+		/// Removes first item.
 		/// </summary>
 		void RemoveFirst();
 	}

@@ -5,8 +5,8 @@ namespace SignalGeneratorDrivers
 {
     /// <summary>
     /// Common contract for both generators: frequencies are in kHz and levels in dBm, and setters
-    /// skip values matching the cache unless forceUpdate is set. A set call returns true when the value was already cached or was
-    /// written, and false on failure.
+    /// skip values matching the cache unless forceUpdate is set. A set call returns true when the
+    /// value was already cached or was written, and false on failure.
     /// </summary>
     public interface ISignalGeneratorDriver : IDisposable
     {
